@@ -262,9 +262,10 @@ namespace wclCommon
                 if (!Running)
                     return wclCommonError.WCL_E_THREAD_NOT_CREATED;
                 // lParam carries Id, which WndProc reads back as uint and passes to OnSignal on
-                // the worker thread.
+                // the worker thread. It goes as an int, so an Id above int.MaxValue survives
+                // ToInt32 there instead of overflowing.
                 if (!wclUser32.PostMessage(FWnd, FMsg, new IntPtr(WCL_THREAD_SIGNAL),
-                    new IntPtr((long)Id)))
+                    new IntPtr((int)Id)))
                 {
                     return wclCommonError.WCL_E_CANT_POST_THREAD_MESSAGE;
                 }
