@@ -75,7 +75,7 @@ namespace DFU_Program
             return temp;
         }
         /// <summary>
-        /// Reads up to the first zero byte, which is left out of the result.
+        /// Reads up to the first zero byte, which is left out of the result, or to the end of the data.
         /// </summary>
         public static string GetStringForFiledata(byte[] filedata, int index)
         {
@@ -83,7 +83,7 @@ namespace DFU_Program
             if (filedata.Length < index) return "";
             int size = 0;
             int i = index;
-            while (filedata[i++] != 0)
+            while (i < filedata.Length && filedata[i++] != 0)
             {
                 size++;
             }
@@ -150,6 +150,8 @@ namespace DFU_Program
                 _Chack += filedata[i];
             }
             _PacketData = new byte[_PacketNum][];
+            // Empty data has no packets, and no last packet to size below.
+            if (_PacketNum == 0) return 0;
             // Every packet except the last is a full 256 bytes; the last is sized separately
             // below.
             for (int i = 0; i < _PacketNum - 1; i++)

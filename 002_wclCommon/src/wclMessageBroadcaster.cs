@@ -582,15 +582,18 @@ namespace wclCommon
             lock (FReceiversCS)
             {
                 // Each receiver is posted the message under FReceiversCS, so subscribing or
-                // unsubscribing waits until every post has been made.
-                foreach (wclMessageReceiver r in FReceivers)
+                // unsubscribing waits until every post has been made. A copy is walked, because a
+                // Normal receiver that closes in its handler changes the list in this same thread.
+                foreach (wclMessageReceiver r in FReceivers.ToArray())
                     r.Post(Message, false);
             }
         }
 
         /// <summary>
         /// Safe to call more than once. Closing the window ends the thread's message loop, and Join
-        /// waits for WM_DESTROY cleanup before the receiver list is cleared.
+        /// waits for WM_DESTROY cleanup before the receiver list is cleared. On the broadcaster
+        /// thread itself (the last reference dropped by a Broadcast that WndProc started) there is
+        /// no Join: the loop runs WM_CLOSE and ends once WndProc returns.
         /// </summary>
         private void Dispose(bool Disposing)
         {
@@ -602,7 +605,8 @@ namespace wclCommon
                 // WM_CLOSE is posted, not sent, so the close runs on the broadcaster thread that
                 // owns FWnd.
                 wclUser32.PostMessage(FWnd, wclUser32.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
-                FThread.Join();     //wait until the thread closes
+                if (FThread != System.Threading.Thread.CurrentThread)
+                    FThread.Join();     //wait until the thread closes
                 FThread = null;
             }
 

@@ -225,4 +225,25 @@ public class wclCommonTests
             USB_LINK + " {" + USB_CLASS + "}\n");
         Assert.All(Changes, Change => Assert.Equal(USB_INTF, Change.IntfClass));
     }
+
+    [Fact]
+    public void LastReceiverClosingOnADeviceMessageLeavesTheNextWorking()
+    {
+        string Devices = Path.Combine(Directory.GetCurrentDirectory(), "devices.txt");
+        File.WriteAllText(Devices, "");
+        ManualResetEventSlim Closed = new ManualResetEventSlim();
+        wclMessageReceiver Receiver = new wclMessageReceiver();
+        // Runs on the broadcaster thread, inside the Broadcast that its WndProc started.
+        Receiver.OnMessage += (Sender, Message) =>
+        {
+            Assert.Equal(0, Receiver.Close());
+            Closed.Set();
+        };
+        Assert.Equal(0, Receiver.Open());
+        File.WriteAllText(Devices, USB_LINK + " {" + USB_CLASS + "}\n");
+        Assert.True(Closed.Wait(WAIT));
+
+        // The old broadcaster's thread must end, or the next device change never arrives.
+        Assert.True(PlugAndPull(USB_LINK + " {" + USB_CLASS + "}\n")[0].Arrived);
+    }
 }
