@@ -14,6 +14,8 @@ public class wclCommonTests
     private const string USB_LINK = @"\\?\USB#VID_0483&PID_DF11#6&1a2b3c4d&0&1#{a5dcbf10-6530-11d2-901f-00c04fb951ed}";
     private static readonly Guid USB_INTF = new Guid("a5dcbf10-6530-11d2-901f-00c04fb951ed");
     private static readonly Guid USB_CLASS = new Guid("36fc9e60-c465-11cf-8056-444553540000");
+    /// <summary>The device file line that plugs the USB device with its class.</summary>
+    private static readonly string USB_LINE = USB_LINK + " {" + USB_CLASS + "}\n";
     private const int WAIT = 5000;
 
     /// <summary>Records the thread and arguments of each hook.</summary>
@@ -204,7 +206,7 @@ public class wclCommonTests
     [Fact]
     public void DeviceArrivalAndRemovalReachTheReceiver()
     {
-        List<wclHardwareChangeMessage> Changes = PlugAndPull(USB_LINK + " {" + USB_CLASS + "}\n");
+        List<wclHardwareChangeMessage> Changes = PlugAndPull(USB_LINE);
         Assert.True(Changes[0].Arrived);
         Assert.False(Changes[1].Arrived);
         Assert.All(Changes, Change =>
@@ -222,7 +224,7 @@ public class wclCommonTests
         // would come before each of the classed one's.
         List<wclHardwareChangeMessage> Changes = PlugAndPull(
             @"\\?\HID#VID_0001&PID_0002#7&1#{4d1e55b2-f16f-11cf-88cb-001111000030}" + "\n" +
-            USB_LINK + " {" + USB_CLASS + "}\n");
+            USB_LINE);
         Assert.All(Changes, Change => Assert.Equal(USB_INTF, Change.IntfClass));
     }
 
@@ -232,18 +234,21 @@ public class wclCommonTests
         string Devices = Path.Combine(Directory.GetCurrentDirectory(), "devices.txt");
         File.WriteAllText(Devices, "");
         ManualResetEventSlim Closed = new ManualResetEventSlim();
+        int CloseResult = -1;
         wclMessageReceiver Receiver = new wclMessageReceiver();
-        // Runs on the broadcaster thread, inside the Broadcast that its WndProc started.
+        // Runs on the broadcaster thread, inside the Broadcast that its WndProc started; the
+        // result is checked here, as a failed assert there would end the test host.
         Receiver.OnMessage += (Sender, Message) =>
         {
-            Assert.Equal(0, Receiver.Close());
+            CloseResult = Receiver.Close();
             Closed.Set();
         };
         Assert.Equal(0, Receiver.Open());
-        File.WriteAllText(Devices, USB_LINK + " {" + USB_CLASS + "}\n");
+        File.WriteAllText(Devices, USB_LINE);
         Assert.True(Closed.Wait(WAIT));
+        Assert.Equal(0, CloseResult);
 
         // The old broadcaster's thread must end, or the next device change never arrives.
-        Assert.True(PlugAndPull(USB_LINK + " {" + USB_CLASS + "}\n")[0].Arrived);
+        Assert.True(PlugAndPull(USB_LINE)[0].Arrived);
     }
 }
