@@ -33,7 +33,7 @@ namespace DFU_Program
             Console.WriteLine("Start:       0x{0:X8}", Data.StartAddr);
             Console.WriteLine("End:         0x{0:X8}", Data.EndAddr);
             Console.WriteLine("Length:      {0}", Data.DataLen);
-            Console.WriteLine("Checksum:    0x{0:X8}", Data.Chack);
+            Console.WriteLine("Checksum:    0x{0:X8}", Data.Checksum);
             Console.WriteLine("Packets:     {0}", Data.PacketNum);
             for (uint i = 0; i < Data.PacketNum; i++)
                 Console.WriteLine("Packet {0}: {1} bytes", i, Data.GetPacket(i).Length);

@@ -13,7 +13,7 @@ namespace DFU_Program
         uint _StartAddr = 0;
         uint _EndAddr = 0;
         uint _DataLen = 0;
-        uint _Chack = 0;
+        uint _Checksum = 0;
         byte _FlashSel = 0;
         string _FileName = "";
         string _BeiZhu = "";
@@ -36,7 +36,7 @@ namespace DFU_Program
         }
         public uint EndAddr { get { return _EndAddr; } }
         public uint DataLen { get { return _DataLen; } }
-        public uint Chack { get { return _Chack; } }
+        public uint Checksum { get { return _Checksum; } }
         public uint PacketNum { get { return _PacketNum; } }
         public byte FlashSel { get { return _FlashSel; } set { _FlashSel = value; } }
         public string FileName { get { return _FileName; } set { _FileName = value; } }
@@ -68,9 +68,8 @@ namespace DFU_Program
         /// </summary>
         public static byte[] GetForFiledata(byte[] filedata, int index)
         {
-            byte[] temp = new byte[0];
-            if (filedata.Length < index + 4) return temp;
-            temp = new byte[4] { filedata[index], filedata[index + 1], filedata[index + 2], filedata[index + 3] };
+            if (filedata.Length < index + 4) return new byte[0];
+            byte[] temp = new byte[4] { filedata[index], filedata[index + 1], filedata[index + 2], filedata[index + 3] };
             revbyte(temp);
             return temp;
         }
@@ -79,7 +78,6 @@ namespace DFU_Program
         /// </summary>
         public static string GetStringForFiledata(byte[] filedata, int index)
         {
-            byte[] temp = new byte[0];
             if (filedata.Length < index) return "";
             int size = 0;
             int i = index;
@@ -87,16 +85,13 @@ namespace DFU_Program
             {
                 size++;
             }
-            temp = new byte[size];
+            byte[] temp = new byte[size];
             for (i = 0; i < size; i++)
             {
                 temp[i] = filedata[index + i];
             }
-
-
             revbyte(temp);
-            string str = System.Text.Encoding.ASCII.GetString(temp);
-            return str;
+            return Encoding.ASCII.GetString(temp);
         }
         public static int GetAddrForbyte(byte[] data)
         {
@@ -117,7 +112,7 @@ namespace DFU_Program
             // version address at +8.
             byte[] bytemp = GetForFiledata(filedata, 28);
             int infoaddr = GetAddrForbyte(bytemp);
-            if (infoaddr > 0 && infoaddr < (filedata.Length))
+            if (infoaddr > 0 && infoaddr < filedata.Length)
             {
                 bytemp = GetForFiledata(filedata, infoaddr + 4);
                 int AppNameaddr = GetAddrForbyte(bytemp);
@@ -125,7 +120,7 @@ namespace DFU_Program
                 int VerAddr = GetAddrForbyte(bytemp);
                 // If any address falls outside the file, AppName and Ver keep their previous
                 // values.
-                if (AppNameaddr > 0 && AppNameaddr < (filedata.Length) && VerAddr > 0 && VerAddr < (filedata.Length))
+                if (AppNameaddr > 0 && AppNameaddr < filedata.Length && VerAddr > 0 && VerAddr < filedata.Length)
                 {
                     _AppName = GetStringForFiledata(filedata, AppNameaddr);
                     _Ver = GetStringForFiledata(filedata, VerAddr);
@@ -141,13 +136,13 @@ namespace DFU_Program
             }
             else
             {
-                _PacketNum = (_DataLen / 256);
+                _PacketNum = _DataLen / 256;
             }
-            _Chack = 0;
+            _Checksum = 0;
             // The sum is a uint, so it wraps modulo 2^32.
             for (int i = 0; i < _DataLen; i++)
             {
-                _Chack += filedata[i];
+                _Checksum += filedata[i];
             }
             _PacketData = new byte[_PacketNum][];
             // Empty data has no packets, and no last packet to size below.

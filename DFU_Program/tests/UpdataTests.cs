@@ -95,7 +95,7 @@ public class UpdataTests
         Updata Data = new Updata();
         Data.ReadFile(0x8000, Image);
         // 16843010 * 255 = 2^32 + 254.
-        Assert.Equal(254u, Data.Chack);
+        Assert.Equal(254u, Data.Checksum);
     }
 
     [Fact]
