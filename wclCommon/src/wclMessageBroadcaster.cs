@@ -378,7 +378,7 @@ namespace wclCommon
                 else
                 {
                     wclUser32.DEV_BROADCAST_DEVICEINTERFACE Info = new wclUser32.DEV_BROADCAST_DEVICEINTERFACE();
-                    Info.dbcc_size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(Info);
+                    Info.dbcc_size = (uint)Marshal.SizeOf(Info);
                     Info.dbcc_devicetype = wclUser32.DBT_DEVTYP_DEVICEINTERFACE;
                     IntPtr Buf = wclHelpers.AllocHGlobal(Marshal.SizeOf(Info));
                     if (Buf == IntPtr.Zero)
