@@ -17,6 +17,8 @@ public class wclCommonTests
     /// <summary>The device file line that plugs the USB device with its class.</summary>
     private static readonly string USB_LINE = USB_LINK + " {" + USB_CLASS + "}\n";
     private const int WAIT = 5000;
+    /// <summary>The device file that the stand-in reads, in the current directory.</summary>
+    private static readonly string DEVICES = Path.Combine(Directory.GetCurrentDirectory(), "devices.txt");
 
     /// <summary>Records the thread and arguments of each hook.</summary>
     private class TestThread : wclThread
@@ -179,26 +181,25 @@ public class wclCommonTests
     /// </summary>
     private static List<wclHardwareChangeMessage> PlugAndPull(string Lines)
     {
-        string Devices = Path.Combine(Directory.GetCurrentDirectory(), "devices.txt");
-        File.WriteAllText(Devices, "");
+        File.WriteAllText(DEVICES, "");
         BlockingCollection<wclMessage> Messages = new BlockingCollection<wclMessage>();
         wclMessageReceiver Receiver = Collect(Messages);
         Assert.Equal(0, Receiver.Open());
         List<wclHardwareChangeMessage> Result = new List<wclHardwareChangeMessage>();
         try
         {
-            File.WriteAllText(Devices, Lines);
+            File.WriteAllText(DEVICES, Lines);
             wclMessage Message;
             Assert.True(Messages.TryTake(out Message, WAIT));
             Result.Add((wclHardwareChangeMessage)Message);
-            File.WriteAllText(Devices, "");
+            File.WriteAllText(DEVICES, "");
             Assert.True(Messages.TryTake(out Message, WAIT));
             Result.Add((wclHardwareChangeMessage)Message);
         }
         finally
         {
             Receiver.Close();
-            File.Delete(Devices);
+            File.Delete(DEVICES);
         }
         return Result;
     }
@@ -231,8 +232,7 @@ public class wclCommonTests
     [Fact]
     public void LastReceiverClosingOnADeviceMessageLeavesTheNextWorking()
     {
-        string Devices = Path.Combine(Directory.GetCurrentDirectory(), "devices.txt");
-        File.WriteAllText(Devices, "");
+        File.WriteAllText(DEVICES, "");
         ManualResetEventSlim Closed = new ManualResetEventSlim();
         int CloseResult = -1;
         wclMessageReceiver Receiver = new wclMessageReceiver();
@@ -244,7 +244,7 @@ public class wclCommonTests
             Closed.Set();
         };
         Assert.Equal(0, Receiver.Open());
-        File.WriteAllText(Devices, USB_LINE);
+        File.WriteAllText(DEVICES, USB_LINE);
         Assert.True(Closed.Wait(WAIT));
         Assert.Equal(0, CloseResult);
 
